@@ -1,0 +1,221 @@
+using System;
+using System.Xml;
+using System.Collections.Generic;
+using System.Security.Permissions;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Utilities;
+using Microsoft.SharePoint.Workflow;
+using iTextSharp.text.pdf;
+using iTextSharp.text;
+
+namespace PdfFormHandler
+{
+    public class PdfForm : SPItemEventReceiver
+    {
+        public override void ItemAdded(SPItemEventProperties properties)
+        {
+            // Event firing is off while the item is rewritten, so item.Update() inside does not
+            // raise ItemUpdated on this receiver again.
+            base.ItemAdded(properties);
+            this.DisableEventFiring();
+            UpdateItemProperties(properties);
+            SetPermissions(properties);
+            this.EnableEventFiring();
+        }      
+
+        public override void ItemUpdated(SPItemEventProperties properties)
+        {
+            base.ItemUpdated(properties);
+
+            // -999 stands for a list without an "Approval Status" field, so such items are always
+            // re-synced.
+            short approvalStatus = -999;
+
+            if (properties.ListItem.Fields["Approval Status"] != null)
+                approvalStatus = System.Convert.ToInt16(properties.ListItem["Approval Status"].ToString());
+
+            // Items whose approval status is 0 or 1 keep their current column values and name.
+            // Every other status, or no status field, re-copies them.
+            if (approvalStatus != 0 && approvalStatus != 1)
+            {
+                this.DisableEventFiring();
+                UpdateItemProperties(properties);
+                this.EnableEventFiring();
+            }
+        }
+
+        private void UpdateItemProperties(SPItemEventProperties properties)
+        {
+
+            // Load the xml data of the item properties into an xmldocument for easier parsing.
+            XmlDocument itemXML = new XmlDocument();
+            itemXML.LoadXml(properties.ListItem.Xml);
+
+            // Assign our list item to a variable            
+            SPListItem item = properties.ListItem;
+
+            SPFile currentFile = properties.ListItem.File;
+            byte[] binaryContents = currentFile.OpenBinary();
+            
+            iTextSharp.text.pdf.PdfReader pdfReader = new iTextSharp.text.pdf.PdfReader(properties.ListItem.File.OpenBinary(), null);
+
+            //An acrofield is basically a form on a form
+            iTextSharp.text.pdf.AcroFields pdfFormFields = pdfReader.AcroFields;
+
+            bool changesWereMade = false;
+
+            // Loop through our item fields and copy the matching pdf form values into them
+
+            foreach (SPField field in item.Fields)
+            {
+                string strFieldName = "";
+                string strFieldContents = "";
+                // The "pdf_" prefix is matched case-insensitively. A title of exactly "pdf_" gives
+                // an empty form field name.
+                if (field.Title.Length >= 4 && field.Title.Substring(0, 4).ToLower() == "pdf_")
+                {                  
+                    // "pdf_First_x0020_Name" becomes "First Name", and "pdf_Last__Name" becomes
+                    // "Last Name".
+                    strFieldName = field.Title.Substring(4, field.Title.Length - 4).Replace("_x0020_", " ").Replace("__", " ");
+
+                    strFieldContents = pdfFormFields.GetField(strFieldName);
+
+                    // A null value means the form has no field of that name, so the column keeps
+                    // its value.
+                    if (strFieldContents != null)
+                    {
+                        // Only differing values are written, so an unchanged form causes no
+                        // item.Update().
+                        if (item[field.Title] == null || item[field.Title].ToString() != strFieldContents)
+                        {
+                            item[field.Title] = strFieldContents;
+                            changesWereMade = true;
+                        }
+                    }
+                }
+
+            }
+
+            // For content type "Leave Form", ID 12 and GUID {AB-CD}, this gives "Leave Form - 12 -
+            // AB-CD", and then "Leave_Form_-_12_-_AB-CD".
+            string newName = item["Content Type"].ToString() + " - " + item["ID"].ToString() + " - " + item["GUID"].ToString().Replace("{","").Replace("}","");
+            newName = newName.Replace(" ", "_");
+
+            if (item["Name"].ToString() != newName)
+            {
+                item["Name"] = newName;
+                changesWereMade = true;
+            }
+
+            if (changesWereMade)
+            {                
+                item.Update();
+            }           
+        }
+
+        private void SetPermissions(SPItemEventProperties properties)
+        {
+            // Load the xml data of the item properties into an xmldocument for easier parsing.
+            XmlDocument itemXML = new XmlDocument();
+            itemXML.LoadXml(properties.ListItem.Xml);
+
+            string errorLog = "";
+
+            try
+            {
+                // references to the web and list for the library permissions
+                SPWeb pWeb;
+                SPList pList;
+                pWeb = properties.ListItem.ParentList.ParentWeb;
+                pList = properties.ListItem.ParentList;
+
+                // BreakRoleInheritance(true) copies the inherited assignments onto the item. The
+                // loop below then prunes them.
+                if (!properties.ListItem.HasUniqueRoleAssignments)
+                {
+                    // Create unique role assignment on form
+                    properties.ListItem.BreakRoleInheritance(true);
+                    properties.ListItem.Update();
+                }
+
+                // Clear old permissions
+                pWeb.AllowUnsafeUpdates = true;
+                bool updateNeeded = true;
+                bool removedBindings = false;
+
+                // Removing an assignment during the foreach would break the enumeration. Each pass
+                // removes at most one assignment and starts again, until a pass finds nothing to
+                // remove.
+                while (updateNeeded)
+                {
+                    updateNeeded = false;
+
+                    foreach (SPRoleAssignment isNotOwner in properties.ListItem.RoleAssignments)
+                    {
+                        // loop through all role bindings
+                        bool OvertakeRole = true;
+                        foreach (SPRoleDefinition spd in isNotOwner.RoleDefinitionBindings)
+                        {
+
+                            // An assignment is kept if any of its bindings is "Full Control" or
+                            // "Approve". All other assignments are removed.
+                            if (spd.Name == "Full Control")
+                            {
+                                OvertakeRole = false;
+                            }
+
+                            if (spd.Name == "Approve")
+                            {
+                                OvertakeRole = false;
+                            }
+
+                        }
+
+
+                        if (OvertakeRole)
+                        {
+                            updateNeeded = true;
+                            properties.ListItem.RoleAssignments.Remove(isNotOwner.Member);
+                            removedBindings = true;
+                            break;
+                        }
+
+                    }
+                }
+
+                if (removedBindings)
+                {
+                    properties.ListItem.Update();
+                }
+
+
+                // Retrieve user instance by SPUserID but first, we have to find the ID
+
+                SPUser pUser = pWeb.SiteUsers.GetByID(System.Convert.ToInt32(properties.ListItem["Employee"].ToString().Substring(0, properties.ListItem["Employee"].ToString().IndexOf(";"))));
+                SPRoleAssignment ra = new SPRoleAssignment(pUser.LoginName, pUser.Email, pUser.Name, string.Empty); // create role assignment object
+                SPRoleDefinition roleDefinition = properties.ListItem.Web.RoleDefinitions["Contribute"]; // created contribute variable           
+                ra.RoleDefinitionBindings.Add(roleDefinition); // created the role definition
+
+                // This inner catch lets a failed grant still reach Update(), so the pruned
+                // assignments are saved.
+                try
+                {
+                    properties.ListItem.RoleAssignments.Add(ra); // only works if the system actually has the necessary roles.
+                }
+                catch (Exception pEx)
+                {
+                    errorLog = errorLog + "Permission not set, reason: " + pEx.Message + "List Item Id: " + properties.ListItem.ID;
+                }
+
+                properties.ListItem.Update();
+                pWeb.AllowUnsafeUpdates = false;
+                pWeb.Dispose();
+            }
+            catch (Exception pEx)
+            {
+                errorLog = errorLog + "Permission not set, reason: " + pEx.Message + "List Item Id: " + properties.ListItem.ID;
+            }
+
+        }
+    }
+}
