@@ -60,7 +60,11 @@ namespace PdfFormHandler.Example
             foreach (SPField field in item.Fields)
                 Console.WriteLine(field.Title + ": " + item[field.Title]);
             foreach (SPRoleAssignment assignment in item.RoleAssignments)
-                Console.WriteLine(assignment.Member.Name + ": " + string.Join(", ", assignment.RoleDefinitionBindings.Select(definition => definition.Name)));
+                Console.WriteLine(Describe(assignment));
         }
+
+        // "member: binding, ..." as the example prints a role assignment.
+        public static string Describe(SPRoleAssignment assignment) =>
+            assignment.Member.Name + ": " + string.Join(", ", assignment.RoleDefinitionBindings.Select(definition => definition.Name));
     }
 }

@@ -30,9 +30,6 @@ public class PdfFormTests
         return item;
     }
 
-    private static string[] Assignments(SPRoleAssignmentCollection assignments) =>
-        assignments.Select(a => a.Member.Name + ": " + string.Join(", ", a.RoleDefinitionBindings.Select(d => d.Name))).ToArray();
-
     [Fact]
     public void ItemAdded_copies_form_fields_and_renames_the_item()
     {
@@ -50,7 +47,7 @@ public class PdfFormTests
         SPListItem item = Added("Employee=7;#Jane Doe");
 
         Assert.True(item.HasUniqueRoleAssignments);
-        Assert.Equal(new[] { "Owners: Full Control", "Approvers: Approve", "Jane Doe: Contribute" }, Assignments(item.RoleAssignments));
+        Assert.Equal(new[] { "Owners: Full Control", "Approvers: Approve", "Jane Doe: Contribute" }, item.RoleAssignments.Select(Program.Describe));
         Assert.Equal(4, item.ParentList.RoleAssignments.Count);
     }
 
@@ -59,7 +56,7 @@ public class PdfFormTests
     {
         SPListItem item = Added("Employee=5;#Nobody");
 
-        Assert.Equal(new[] { "Owners: Full Control", "Approvers: Approve" }, Assignments(item.RoleAssignments));
+        Assert.Equal(new[] { "Owners: Full Control", "Approvers: Approve" }, item.RoleAssignments.Select(Program.Describe));
     }
 
     [Theory]
