@@ -15,12 +15,18 @@ namespace PdfFormHandler
         public override void ItemAdded(SPItemEventProperties properties)
         {
             // Event firing is off while the item is rewritten, so item.Update() inside does not
-            // raise ItemUpdated on this receiver again.
+            // raise ItemUpdated on this receiver again. It is turned back on even when this throws.
             base.ItemAdded(properties);
             this.DisableEventFiring();
-            UpdateItemProperties(properties);
-            SetPermissions(properties);
-            this.EnableEventFiring();
+            try
+            {
+                UpdateItemProperties(properties);
+                SetPermissions(properties);
+            }
+            finally
+            {
+                this.EnableEventFiring();
+            }
         }      
 
         public override void ItemUpdated(SPItemEventProperties properties)
@@ -31,7 +37,7 @@ namespace PdfFormHandler
             // re-synced.
             short approvalStatus = -999;
 
-            if (properties.ListItem.Fields["Approval Status"] != null)
+            if (properties.ListItem.Fields.ContainsField("Approval Status"))
                 approvalStatus = System.Convert.ToInt16(properties.ListItem["Approval Status"].ToString());
 
             // Items whose approval status is 0 or 1 keep their current column values and name.
@@ -39,8 +45,14 @@ namespace PdfFormHandler
             if (approvalStatus != 0 && approvalStatus != 1)
             {
                 this.DisableEventFiring();
-                UpdateItemProperties(properties);
-                this.EnableEventFiring();
+                try
+                {
+                    UpdateItemProperties(properties);
+                }
+                finally
+                {
+                    this.EnableEventFiring();
+                }
             }
         }
 
@@ -96,10 +108,11 @@ namespace PdfFormHandler
 
             }
 
-            // For content type "Leave Form", ID 12 and GUID {AB-CD}, this gives "Leave Form - 12 -
-            // AB-CD", and then "Leave_Form_-_12_-_AB-CD".
+            // For content type "Leave Form", ID 12, GUID {AB-CD} and name "form.pdf", this gives
+            // "Leave Form - 12 - AB-CD", and then "Leave_Form_-_12_-_AB-CD.pdf": the file keeps
+            // its extension.
             string newName = item["Content Type"].ToString() + " - " + item["ID"].ToString() + " - " + item["GUID"].ToString().Replace("{","").Replace("}","");
-            newName = newName.Replace(" ", "_");
+            newName = newName.Replace(" ", "_") + System.IO.Path.GetExtension(item["Name"].ToString());
 
             if (item["Name"].ToString() != newName)
             {
@@ -208,14 +221,20 @@ namespace PdfFormHandler
                 }
 
                 properties.ListItem.Update();
-                pWeb.AllowUnsafeUpdates = false;
-                pWeb.Dispose();
             }
             catch (Exception pEx)
             {
                 errorLog = errorLog + "Permission not set, reason: " + pEx.Message + "List Item Id: " + properties.ListItem.ID;
             }
+            finally
+            {
+                // The web belongs to the event's context, so it is not disposed here.
+                properties.ListItem.Web.AllowUnsafeUpdates = false;
+            }
 
+            // The pruned assignments stay saved, but a failure is reported to the host.
+            if (errorLog != "")
+                throw new InvalidOperationException(errorLog);
         }
     }
 }

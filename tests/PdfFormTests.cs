@@ -38,7 +38,7 @@ public class PdfFormTests
         Assert.Equal("Jane", item["pdf_First_x0020_Name"]);
         Assert.Equal("Doe", item["PDF_Last__Name"]);
         Assert.Equal("kept", item["pdf_Middle_x0020_Name"]);
-        Assert.Equal("Document_-_1_-_" + item["GUID"].ToString().Trim('{', '}'), item["Name"]);
+        Assert.Equal("Document_-_1_-_" + item["GUID"].ToString().Trim('{', '}') + ".pdf", item["Name"]);
     }
 
     [Fact]
@@ -52,11 +52,24 @@ public class PdfFormTests
     }
 
     [Fact]
-    public void ItemAdded_with_no_such_employee_still_prunes()
+    public void ItemAdded_with_no_such_employee_still_prunes_and_reports_it()
     {
-        SPListItem item = Added("Employee=5;#Nobody");
+        SPListItem item = Program.NewItem(Form("First Name", "Jane"), "form.pdf", "Employee=5;#Nobody");
 
+        Assert.Throws<System.InvalidOperationException>(() => new PdfForm().ItemAdded(new SPItemEventProperties { ListItem = item }));
         Assert.Equal(new[] { "Owners: Full Control", "Approvers: Approve" }, item.RoleAssignments.Select(Program.Describe));
+        Assert.False(item.Web.AllowUnsafeUpdates);
+    }
+
+    [Fact]
+    public void A_corrupt_pdf_fails_the_event_and_leaves_event_firing_on()
+    {
+        SPItemEventProperties properties = new SPItemEventProperties { ListItem = Program.NewItem(new byte[] { 1, 2, 3 }, "bad.pdf") };
+
+        Assert.Throws<IOException>(() => new PdfForm().ItemAdded(properties));
+        Assert.True(new PdfForm().EventFiringEnabled);
+        Assert.Throws<IOException>(() => new PdfForm().ItemUpdated(properties));
+        Assert.True(new PdfForm().EventFiringEnabled);
     }
 
     [Theory]

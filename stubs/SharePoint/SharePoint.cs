@@ -15,10 +15,15 @@ namespace Microsoft.SharePoint
 
         public virtual void ItemUpdated(SPItemEventProperties properties) { }
 
-        // Update() raises no events here (the host raises them), so there is nothing to switch.
-        protected void DisableEventFiring() { }
+        // As in SharePoint, firing is switched for the whole thread: while it is off, SharePoint
+        // raises no events there. Update() raises none here (the host raises them).
+        [ThreadStatic] private static bool eventFiringDisabled;
 
-        protected void EnableEventFiring() { }
+        public bool EventFiringEnabled => !eventFiringDisabled;
+
+        protected void DisableEventFiring() { eventFiringDisabled = true; }
+
+        protected void EnableEventFiring() { eventFiringDisabled = false; }
     }
 
     public class SPItemEventProperties
@@ -50,8 +55,7 @@ namespace Microsoft.SharePoint
 
     public class SPFieldCollection : List<SPField>
     {
-        // null where the list has no column of that title
-        public SPField this[string title] => Find(column => column.Title == title);
+        public bool ContainsField(string title) => Exists(column => column.Title == title);
     }
 
     public class SPFile
@@ -82,7 +86,7 @@ namespace Microsoft.SharePoint
             get => values.TryGetValue(title, out object value) ? value : null;
             set
             {
-                if (Fields[title] == null)
+                if (!Fields.ContainsField(title))
                     Fields.Add(new SPField { Title = title });
                 values[title] = value;
             }
