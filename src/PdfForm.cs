@@ -163,32 +163,32 @@ namespace PdfFormHandler
                 {
                     updateNeeded = false;
 
-                    foreach (SPRoleAssignment isNotOwner in properties.ListItem.RoleAssignments)
+                    foreach (SPRoleAssignment roleAssignment in properties.ListItem.RoleAssignments)
                     {
                         // loop through all role bindings
-                        bool OvertakeRole = true;
-                        foreach (SPRoleDefinition spd in isNotOwner.RoleDefinitionBindings)
+                        bool removeAssignment = true;
+                        foreach (SPRoleDefinition spd in roleAssignment.RoleDefinitionBindings)
                         {
 
                             // An assignment is kept if any of its bindings is "Full Control" or
                             // "Approve". All other assignments are removed.
                             if (spd.Name == "Full Control")
                             {
-                                OvertakeRole = false;
+                                removeAssignment = false;
                             }
 
                             if (spd.Name == "Approve")
                             {
-                                OvertakeRole = false;
+                                removeAssignment = false;
                             }
 
                         }
 
 
-                        if (OvertakeRole)
+                        if (removeAssignment)
                         {
                             updateNeeded = true;
-                            properties.ListItem.RoleAssignments.Remove(isNotOwner.Member);
+                            properties.ListItem.RoleAssignments.Remove(roleAssignment.Member);
                             removedBindings = true;
                             break;
                         }
