@@ -59,10 +59,6 @@ namespace PdfFormHandler
         private void UpdateItemProperties(SPItemEventProperties properties)
         {
 
-            // Load the xml data of the item properties into an xmldocument for easier parsing.
-            XmlDocument itemXML = new XmlDocument();
-            itemXML.LoadXml(properties.ListItem.Xml);
-
             // Assign our list item to a variable            
             SPListItem item = properties.ListItem;
 
@@ -128,10 +124,6 @@ namespace PdfFormHandler
 
         private void SetPermissions(SPItemEventProperties properties)
         {
-            // Load the xml data of the item properties into an xmldocument for easier parsing.
-            XmlDocument itemXML = new XmlDocument();
-            itemXML.LoadXml(properties.ListItem.Xml);
-
             string errorLog = "";
 
             try

@@ -3,9 +3,6 @@
 // the site and raises the events; nothing here is stored outside memory.
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Xml;
-using System.Xml.Linq;
 
 namespace Microsoft.SharePoint
 {
@@ -91,9 +88,6 @@ namespace Microsoft.SharePoint
                 values[title] = value;
             }
         }
-
-        public string Xml => new XElement("row", Fields.Select(column =>
-            new XAttribute("ows_" + XmlConvert.EncodeLocalName(column.Title), this[column.Title] ?? ""))).ToString();
 
         public bool HasUniqueRoleAssignments => uniqueRoleAssignments != null;
 
