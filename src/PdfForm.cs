@@ -65,7 +65,7 @@ namespace PdfFormHandler
             SPFile currentFile = properties.ListItem.File;
             byte[] binaryContents = currentFile.OpenBinary();
             
-            iTextSharp.text.pdf.PdfReader pdfReader = new iTextSharp.text.pdf.PdfReader(properties.ListItem.File.OpenBinary(), null);
+            iTextSharp.text.pdf.PdfReader pdfReader = new iTextSharp.text.pdf.PdfReader(binaryContents, null);
 
             //An acrofield is basically a form on a form
             iTextSharp.text.pdf.AcroFields pdfFormFields = pdfReader.AcroFields;
@@ -128,11 +128,9 @@ namespace PdfFormHandler
 
             try
             {
-                // references to the web and list for the library permissions
+                // reference to the web for the library permissions
                 SPWeb pWeb;
-                SPList pList;
                 pWeb = properties.ListItem.ParentList.ParentWeb;
-                pList = properties.ListItem.ParentList;
 
                 // BreakRoleInheritance(true) copies the inherited assignments onto the item. The
                 // loop below then prunes them.
